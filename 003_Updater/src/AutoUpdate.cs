@@ -1,0 +1,33 @@
+using System;
+using Upgrade;
+using System.Windows;
+namespace Updater
+{
+    public class AutoUpdate
+    {
+        public UpgradeReport Update()
+        {
+            // Any exception while creating the window or upgrading becomes an Error report, so the
+            // caller always gets a report.
+            try
+            {
+                UpgradeWindow window = new UpgradeWindow();
+                window.Loaded += new RoutedEventHandler(upgradeWindow_Loaded);
+                return window.StartUpgrade();
+            }
+            catch (Exception)
+            {
+                return new UpgradeReport() { Result = UpgradeResult.Error, UpgradeModuleUpgraded = false }
+;
+            }
+        }
+
+        /// <summary>
+        /// Detaches itself on the first Loaded event, so it runs at most once per window.
+        /// </summary>
+        void upgradeWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            (sender as UpgradeWindow).Loaded -= new RoutedEventHandler(upgradeWindow_Loaded);
+        }
+    }
+}

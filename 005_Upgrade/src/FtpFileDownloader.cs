@@ -1,0 +1,126 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.IO;
+
+namespace Upgrade
+{
+    public class FtpFileDownloader : IFileDownload
+    {
+        public FtpFileDownloader(NetworkCredential credetial = null, int bufferSize = 2048)
+        {
+            if (credetial != null)
+            {
+                _credetial = credetial;
+            }
+
+            _bufferSize = bufferSize;
+        }
+
+        private FtpWebRequest ftpWebRequest;
+
+        private int _bufferSize;
+
+        private NetworkCredential _credetial = new NetworkCredential("anonymous", "");
+
+        private Object _lockObj = new Object();
+
+        public Stream Download(string url)
+        {
+            lock (_lockObj)
+            {
+                ftpWebRequest = (FtpWebRequest)WebRequest.Create(url);
+                ftpWebRequest.Method = WebRequestMethods.Ftp.DownloadFile;
+                ftpWebRequest.UseBinary = true;
+                ftpWebRequest.ServicePoint.ConnectionLimit = 1;
+                ftpWebRequest.ConnectionGroupName = "g1";
+                ftpWebRequest.KeepAlive = true;
+                ftpWebRequest.Timeout = Config.ConnectTimeOutMS;
+
+                ftpWebRequest.Credentials = _credetial;
+
+                var asynResult = ftpWebRequest.BeginGetResponse(null, null);
+                asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+                if (asynResult.IsCompleted)
+                {
+                    var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult);
+                    var stream = resp.GetResponseStream();
+
+                    int readSize;
+                    byte[] buffer = new byte[_bufferSize];
+
+                    readSize = stream.Read(buffer, 0, _bufferSize);
+
+                    var ms = new MemoryStream();
+
+                    while (readSize > 0)
+                    {
+                        ms.Write(buffer, 0, readSize);
+                        readSize = stream.Read(buffer, 0, _bufferSize);
+                    }
+
+                    stream.Close();
+                    resp.Close();
+
+                    return ms;
+
+                }
+                else
+                {
+                    throw new Exception("连接超时");
+                }
+            }
+        }
+     
+
+        public byte[] Download(UpgradeFileItem upgradeItem, string url)
+        {
+            lock (_lockObj)
+            {
+                ftpWebRequest = (FtpWebRequest)WebRequest.Create(url);
+                ftpWebRequest.Method = WebRequestMethods.Ftp.DownloadFile;
+                ftpWebRequest.UseBinary = true;
+                ftpWebRequest.ServicePoint.ConnectionLimit = 1;
+                ftpWebRequest.ConnectionGroupName = "g1";
+                ftpWebRequest.KeepAlive = true;
+
+                ftpWebRequest.Credentials = _credetial;
+
+                var asynResult = ftpWebRequest.BeginGetResponse(null, null);
+                asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+                if (asynResult.IsCompleted)
+                {
+                    var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult);
+                    var stream = resp.GetResponseStream();
+
+                    long length = resp.ContentLength;
+
+                    int readSize;
+
+                    byte[] buffer = new byte[_bufferSize];
+
+                    var ms = new MemoryStream();
+
+                    readSize = stream.Read(buffer, 0, _bufferSize);
+                    upgradeItem.ReceivedSize += readSize;
+
+                    while (readSize > 0)
+                    {
+                        ms.Write(buffer, 0, readSize);
+                        readSize = stream.Read(buffer, 0, _bufferSize);
+                        upgradeItem.ReceivedSize += readSize;
+                    }
+
+                    stream.Close();
+                    resp.Close();
+
+                    return ms.ToArray();
+                }
+                else
+                {
+                    throw new Exception("连接超时");
+                }
+            }
+        }
+    }
+}
