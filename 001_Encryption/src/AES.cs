@@ -16,7 +16,7 @@ namespace Encryption
 
         static AES()
         {
-            EncryptKey = Convert.FromBase64String("<AES_KEY_BASE64>");
+            EncryptKey = Convert.FromBase64String("bmX7LhP+kKz2ZFUeDh9TcawRo0wX1FmDEE0cB2JcD4s=");
             EncryptIV = Convert.FromBase64String("5IjGHGqTqHuaff4prjyMGg==");
         }
 

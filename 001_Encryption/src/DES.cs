@@ -16,7 +16,7 @@ namespace Encryption
 
         static DES()
         {
-            EncryptKey = Convert.FromBase64String("<DES_KEY_BASE64>");
+            EncryptKey = Convert.FromBase64String("HMMEDO33BdE=");
             EncryptIV = Convert.FromBase64String("5IjGHGqTqHuaff4prjyMGg==");
         }
 

@@ -15,7 +15,7 @@ namespace Encryption
         /// </summary>
         private const string SerialNumber = "88 9d 8b 3d 36 14 f9 83 4f 91 4f 50 cb 6e ef 31";
 
-        private const string PublicKeyString = "BgIAAACkAABSU0ExAAQAAAEAAQAnOtI5bnO9/bJPDXgMdwxOxrVS5xUpPzocyBwDlC+LBXVQlWjUDNd0SL6bkGKmNEY9M1MFmtvWgtB2WtngEtNJ7rWW6ky/RjeuRgeEzRCH1i669FxEUHNvkYLX9m/gXx9PCs1CN7r/hyy5rP+GISBO4gsUeeVirJd3CmApfb0Gsg==";
+        private const string PublicKeyString = "BgIAAACkAABSU0ExAAQAAAEAAQChOcooNfNeYqVpz8Brk0gIt5loATz3bMRqvO92rXmTjS1Ay/FEmYGuESDpUqu+L7fwhxrsolZl8Qk5SihTWCBitDd6rCnYapXTZgddjVo6RpBV0KNdh8WKcL23McLWdV4WWAmRcTtzgzxQyPoPm3m960XY8bFI89a1q789JJzjvw==";
 
         private static RSACryptoServiceProvider PublicKey = null;
         private static RSACryptoServiceProvider PrivateKey = null;
@@ -86,7 +86,7 @@ namespace Encryption
                             path = Path.GetFullPath("Encrypt.pfx");
                         }
 
-                        X509Certificate2 cert = new X509Certificate2(path, EncryptManager.GetEncryptUtil(EncryptAlgorithms.AES).Decrypt("<ENCRYPTED_PFX_PASSWORD>"));
+                        X509Certificate2 cert = new X509Certificate2(path, EncryptManager.GetEncryptUtil(EncryptAlgorithms.AES).Decrypt("eKGJlutZrxEGAy9FrnGQlJ1y3LWE8KpDAfdH8es+xt74NMLXn+gkHfBYImbYPBlc"));
                         if (cert != null)
                         {
                             PrivateKey = cert.PrivateKey as RSACryptoServiceProvider;

@@ -28,7 +28,7 @@ namespace Updater
             {
 
                 // Reported as not upgraded, so the caller never restarts after a failure.
-                return new UpgradeReport() { Result = UpgradeResult.error, UpgradeModuleUpgraded = false };
+                return new UpgradeReport() { Result = UpgradeResult.Failed, UpgradeModuleUpgraded = false };
             }
         }
 

@@ -16,7 +16,7 @@ namespace Updater
 
             AutoUpdate updater = new AutoUpdate();
             UpgradeReport report = updater.Update();
-            if (report.Result != UpgradeResult.none)
+            if (report.Result != UpgradeResult.None)
             {
                 if (report.UpgradeModuleUpgraded)
                 {

@@ -7,7 +7,7 @@ namespace Updater
     {
         public UpgradeReport Update()
         {
-            // Any exception while creating the window or upgrading becomes an Error report, so the
+            // Any exception while creating the window or upgrading becomes a Failed report, so the
             // caller always gets a report.
             try
             {
@@ -17,7 +17,7 @@ namespace Updater
             }
             catch (Exception)
             {
-                return new UpgradeReport() { Result = UpgradeResult.Error, UpgradeModuleUpgraded = false }
+                return new UpgradeReport() { Result = UpgradeResult.Failed, UpgradeModuleUpgraded = false }
 ;
             }
         }

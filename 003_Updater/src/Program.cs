@@ -11,9 +11,9 @@ namespace Updater
         private static bool Upgrade(string[] args)
         {
             AutoUpdate update = new AutoUpdate();
-            // Only a Successed result counts as success; any other result, including the Error
+            // Only an Accomplished result counts as success; any other result, including the Failed
             // report from a caught exception, keeps the main application from starting.
-            return update.Update().Result == global::Upgrade.UpgradeResult.Successed;
+            return update.Update().Result == global::Upgrade.UpgradeResult.Accomplished;
         }
 
         [System.STAThread()]
@@ -22,6 +22,7 @@ namespace Updater
             // The config file is processed before the upgrade runs, and its path comes from the
             // current directory.
             EncryptionKey.encryptedConfig(Path.GetFullPath(Path.Combine(System.Environment.CurrentDirectory, "WangConfig.xml")));
+            global::Upgrade.Config.Initialize("WangConfig.xml");
             if (Upgrade(args))
             {
                 Process process = new Process();

@@ -1,13 +1,12 @@
 using System;
 using Upgrade;
 using System.Windows;
-using ApElfEncryption;
 using Encryption;
 
 namespace Updater
 {
     /// <summary>
-    /// Runs the upgrade window and turns any thrown exception into a ProgramError report, so
+    /// Runs the upgrade window and turns any thrown exception into a Failed report, so
     /// callers always get a report back.
     /// </summary>
     public class AutoUpdate
@@ -27,7 +26,7 @@ namespace Updater
             catch (Exception)
             {
                 // UpgradeModuleUpgraded is reported false because the failure point is unknown.
-                return new UpgradeReport() { Result = UpgradeResult.ProgramError, UpgradeModuleUpgraded = false };
+                return new UpgradeReport() { Result = UpgradeResult.Failed, UpgradeModuleUpgraded = false };
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using Upgrade;
 using System.Windows;
-using ApElfEncryption;
 using System.IO;
 using System.Diagnostics;
 using Encryption;
@@ -16,7 +15,7 @@ namespace Updater
         {
             // 系统升级
             AutoUpdate autoUpdate = new AutoUpdate();
-            return autoUpdate.Update().Result == UpgradeResult.Successful;
+            return autoUpdate.Update().Result == UpgradeResult.Accomplished;
         }
 
         /// <summary>
@@ -36,6 +35,7 @@ namespace Updater
             {
                 EncryptionKey.encryptedConfig(path);
             }
+            Config.Initialize("WangConfig.xml");
             
             // Encryption runs before the upgrade, so it happens even when the upgrade fails.
             bool updated = Upgrade(args);
@@ -44,7 +44,7 @@ namespace Updater
                 //updater has updated, restart application
                 ProcessStartInfo si = new ProcessStartInfo();
                 // The client is resolved beside this assembly, not the working directory. It is
-                // started only when the result is Successful.
+                // started only when the result is Accomplished.
                 si.FileName = Path.Combine(Path.GetDirectoryName(typeof(Updater.Program).Assembly.Location), "DORVINORClient.exe");
                 Process p = new Process();
                 p.StartInfo = si;

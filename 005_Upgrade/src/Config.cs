@@ -83,7 +83,7 @@ namespace Upgrade
                 if (!docLoaded)
                 {
                     var xmlBuffer = System.IO.File.ReadAllBytes(configFullNameFilePath);
-                    var aes = new AES("YOUR_CONFIG_AES_KEY");
+                    var aes = new AES(EncryptionKey.configKey);
                     xmlBuffer = aes.Decrypt(xmlBuffer);
 
                     xDoc = XDocument.Load(new MemoryStream(xmlBuffer));
