@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -59,13 +60,18 @@ namespace Security.Tests
             _server.Files["/Platform/Main/Files.version.zip"] = manifest;
         }
 
-        private static AppUpgradeTask[] CheckAndUpgrade()
+        /// <summary>
+        /// Checks and upgrades as UpgradeWindow does, adding the names of the tasks' property changes to changes.
+        /// </summary>
+        private static AppUpgradeTask[] CheckAndUpgrade(List<string> changes = null)
         {
             var proxy = UpgradeProxy.GetInstance();
             Assert.True(proxy.TryRefreshAppList());
             var tasks = proxy.GetAppList().Where(app => app.Type == AppType.Platform)
                 .Select(app => proxy.GenerateUpgradeTask(app, AppUpgradeTask.UpgradePart.All))
                 .Where(task => task != null).ToArray();
+            foreach (var task in tasks)
+                task.PropertyChanged += (sender, e) => changes?.Add(e.PropertyName);
             proxy.EnqueueUpgradeTasks(tasks);
             return tasks;
         }
@@ -74,10 +80,14 @@ namespace Security.Tests
         public void AnOutdatedFileIsBackedUpAndReplacedThenItsManifest()
         {
             Prepare("V1");
-            var task = Assert.Single(CheckAndUpgrade());
+            var changes = new List<string>();
+            var task = Assert.Single(CheckAndUpgrade(changes));
 
             Assert.Equal(AppUpgradeTask.TaskStatus.Completed, task.Status);
             Assert.Equal(1, task.ProcessedPercentage);
+            Assert.Contains("Status", changes);
+            Assert.Contains("ProcessedPercentage", changes);
+            Assert.Contains("ReceivedSize", changes);
             Assert.Equal(new[] { "sample.txt", "Files.version" }, task.UpgradeItems.Select(i => i.FileItem.FileName));
             Assert.Equal("version 2", File.ReadAllText(Path.Combine(Folder, "sample.txt")));
             Assert.Equal(Manifest("V2"), File.ReadAllText(Path.Combine(Folder, "Files.version")));
