@@ -11,6 +11,7 @@ namespace Updater
             // caller always gets a report.
             try
             {
+                Config.Initialize("WangConfig.xml");
                 UpgradeWindow window = new UpgradeWindow();
                 window.Loaded += new RoutedEventHandler(upgradeWindow_Loaded);
                 return window.StartUpgrade();

@@ -22,7 +22,6 @@ namespace Updater
             // The config file is processed before the upgrade runs, and its path comes from the
             // current directory.
             EncryptionKey.encryptedConfig(Path.GetFullPath(Path.Combine(System.Environment.CurrentDirectory, "WangConfig.xml")));
-            global::Upgrade.Config.Initialize("WangConfig.xml");
             if (Upgrade(args))
             {
                 Process process = new Process();

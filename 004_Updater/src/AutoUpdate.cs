@@ -18,6 +18,7 @@ namespace Updater
         {
             try
             {
+                Config.Initialize("WangConfig.xml");
                 UpgradeWindow upgradeWindow = new UpgradeWindow();
                 upgradeWindow.Loaded += new RoutedEventHandler(upgradeWindow_Loaded);
 

@@ -35,7 +35,6 @@ namespace Updater
             {
                 EncryptionKey.encryptedConfig(path);
             }
-            Config.Initialize("WangConfig.xml");
             
             // Encryption runs before the upgrade, so it happens even when the upgrade fails.
             bool updated = Upgrade(args);

@@ -67,7 +67,8 @@ namespace QUABETRO
 
     /// <summary>
     /// zlib's z_stream as the native library of a 64-bit Linux (LP64) process lays it out: uLong
-    /// has the size of a pointer there.
+    /// has the size of a pointer there. The updaters prefer 32 bits, so on Windows they load libz32,
+    /// whose layout this matches.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct z_stream
