@@ -10,7 +10,7 @@ namespace Security.Tests
     public class AppListParserTests
     {
         private const string AppList = @"<Apps>
-  <App Type=""Platform"" Id=""Main"" Name=""Main program"" Version=""2.0"">
+  <App Type=""Platform"" Id=""Main"" Name=""Main program"" Version=""2.0"" EntryDll=""Upgrade.dll"" StartupWindow=""MainWindow"">
     <File Name=""a.dll"" MD5=""AA"" ZippedSize=""10"" />
     <File Name=""bin\b.dll"" MD5=""BB"" ZippedSize=""20"" />
     <File Name=""Files.version"" ZippedSize=""5"" />
@@ -39,6 +39,8 @@ namespace Security.Tests
             Assert.Equal(new[] { "a.dll", @"bin\b.dll", "Files.version" }, app.Files.Select(f => f.FileName));
             Assert.Equal(10, app.Files.First().ZippedSize);
             Assert.Empty(app.OriFiles);
+            Assert.True(app.EntryDllFileExist());
+            Assert.Equal("MainWindow", app.StartupWindow);
         }
 
         [Fact]

@@ -67,6 +67,8 @@ namespace Upgrade
                         appInfo.ID = id;
                         appInfo.Name = name;
                         appInfo.Version = version;
+                        appInfo.EntryDll = entryDll;
+                        appInfo.StartupWindow = startupWindow;
                         appInfo.Files = files;
                         appInfo.OriFiles = new List<AppFile>();
                     }
