@@ -28,7 +28,7 @@ namespace Encryption
                 using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
 
                 {
-                    MemoryStream ms = new MemoryStream(Encoding.Default.GetBytes(content));
+                    MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(content));
 
                     byte[] data1 = ms.ToArray();
                     AES aes = new AES(configKey);
