@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Encryption;
 using Upgrade;
 using Xunit;
@@ -70,6 +71,19 @@ namespace Security.Tests
                     "<UpgradeServerUrls><UpgradeServerUrl>" + server.Url + "/files</UpgradeServerUrl></UpgradeServerUrls>",
                     "http://127.0.0.1:1/oss");
                 Assert.Equal("http://127.0.0.1:1/oss/d42", Config.UpgradeServerUrls.First());
+
+                // A longer answer from another server, which comes later, keeps the domain found.
+                using (var slow = new TestServer())
+                using (var answered = new ManualResetEventSlim())
+                {
+                    server.BeforeReply = path => answered.Set();
+                    slow.BeforeReply = path => { answered.Wait(5000); Thread.Sleep(500); };
+                    slow.Files["/query/domain/shop-42"] = Encoding.UTF8.GetBytes("an error page, not a domain");
+                    Initialize("<Enabled>true</Enabled><Authorization Identity=\"shop-42\" /><UpgradeServerUrls>" +
+                        "<UpgradeServerUrl>" + slow.Url + "</UpgradeServerUrl><UpgradeServerUrl>" + server.Url + "</UpgradeServerUrl>" +
+                        "</UpgradeServerUrls>", "http://127.0.0.1:1/oss");
+                    Assert.Equal("http://127.0.0.1:1/oss/d42", Config.UpgradeServerUrls.First());
+                }
 
                 var ex = Assert.Throws<Exception>(() => Initialize("<Enabled>true</Enabled><Authorization Identity=\"unknown\" />" +
                     "<UpgradeServerUrls><UpgradeServerUrl>" + server.Url + "</UpgradeServerUrl></UpgradeServerUrls>",

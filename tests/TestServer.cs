@@ -19,6 +19,11 @@ namespace Security.Tests
 
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
 
+        /// <summary>
+        /// Called with each request's path before the answer is sent.
+        /// </summary>
+        public Action<string> BeforeReply;
+
         public TestServer()
         {
             Url = "http://127.0.0.1:" + FreePort();
@@ -50,6 +55,7 @@ namespace Security.Tests
                 {
                     Files.TryGetValue(context.Request.Url.AbsolutePath, out body);
                 }
+                BeforeReply?.Invoke(context.Request.Url.AbsolutePath);
                 context.Response.StatusCode = body == null ? 404 : 200;
                 if (body != null)
                     context.Response.OutputStream.Write(body, 0, body.Length);

@@ -100,6 +100,8 @@ namespace Security.Tests
         {
             Prepare("V2");
             Assert.Empty(CheckAndUpgrade());
+            using (var reader = new StreamReader(new HttpFileDownloader(null).Download(_server.Url + "/AppList.xml")))
+                Assert.StartsWith("<Apps>", reader.ReadToEnd());
         }
 
         [Fact]

@@ -360,7 +360,7 @@ namespace Upgrade
                 foreach (var g in changedVersionFileListGroups)
                 {
                     var foundFileItem = this.App.Files.FirstOrDefault(x => x.FileName == Path.Combine(g.Key, "Files.version"));
-                    if (foundFileItem != null)
+                    if (foundFileItem != null && !results.Any(x => x.FileItem == foundFileItem))
                     {
                         var fileListZipItem = new UpgradeFileItem(foundFileItem);
                         results.Add(fileListZipItem);
@@ -388,7 +388,7 @@ namespace Upgrade
                 loadedFileNames.Add(fileName);
             }
 
-            if (this.Status == TaskStatus.Completed && this.UpgradeItems != null && this.UpgradeItems.Any(item => loadedFileNames.Contains(item.FileItem.FileName, StringComparer.OrdinalIgnoreCase)))
+            if (this.Status == TaskStatus.Completed && this.UpgradeItems != null && this.UpgradeItems.Any(item => loadedFileNames.Contains(System.IO.Path.GetFileName(item.FileItem.FileName), StringComparer.OrdinalIgnoreCase)))
             {
                 return true;
             }

@@ -325,9 +325,10 @@ namespace Upgrade
                         {
                             using (StreamReader reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
                             {
-                                domain = reader.ReadToEnd();
-                                if (string.IsNullOrWhiteSpace(domain) || (!string.IsNullOrWhiteSpace(domain) && domain.Length <= 10))
+                                var body = reader.ReadToEnd();
+                                if (string.IsNullOrWhiteSpace(body) || (!string.IsNullOrWhiteSpace(body) && body.Length <= 10))
                                 {
+                                    domain = body;
                                     pls.Stop();
                                     LogHelper.LogMsg(string.Format("获取Domain【{0}】成功，WebServiceUrl:{1}", domain, request.RequestUri.ToString()));
                                     return;

@@ -43,30 +43,33 @@ namespace Upgrade
                 asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
                 if (asynResult.IsCompleted)
                 {
-                    var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult);
-                    var stream = resp.GetResponseStream();
-
-                    int readSize;
-                    byte[] buffer = new byte[_bufferSize];
-
-                    readSize = stream.Read(buffer, 0, _bufferSize);
-
-                    var ms = new MemoryStream();
-
-                    while (readSize > 0)
+                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult))
+                    using (var stream = resp.GetResponseStream())
                     {
-                        ms.Write(buffer, 0, readSize);
+                        int readSize;
+                        byte[] buffer = new byte[_bufferSize];
+
                         readSize = stream.Read(buffer, 0, _bufferSize);
+
+                        var ms = new MemoryStream();
+
+                        while (readSize > 0)
+                        {
+                            ms.Write(buffer, 0, readSize);
+                            readSize = stream.Read(buffer, 0, _bufferSize);
+                        }
+
+                        stream.Close();
+                        resp.Close();
+
+                        ms.Position = 0;
+                        return ms;
                     }
-
-                    stream.Close();
-                    resp.Close();
-
-                    return ms;
 
                 }
                 else
                 {
+                    ftpWebRequest.Abort();
                     throw new Exception("连接超时");
                 }
             }
@@ -90,34 +93,36 @@ namespace Upgrade
                 asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
                 if (asynResult.IsCompleted)
                 {
-                    var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult);
-                    var stream = resp.GetResponseStream();
-
-                    long length = resp.ContentLength;
-
-                    int readSize;
-
-                    byte[] buffer = new byte[_bufferSize];
-
-                    var ms = new MemoryStream();
-
-                    readSize = stream.Read(buffer, 0, _bufferSize);
-                    upgradeItem.ReceivedSize += readSize;
-
-                    while (readSize > 0)
+                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult))
+                    using (var stream = resp.GetResponseStream())
                     {
-                        ms.Write(buffer, 0, readSize);
+                        long length = resp.ContentLength;
+
+                        int readSize;
+
+                        byte[] buffer = new byte[_bufferSize];
+
+                        var ms = new MemoryStream();
+
                         readSize = stream.Read(buffer, 0, _bufferSize);
                         upgradeItem.ReceivedSize += readSize;
+
+                        while (readSize > 0)
+                        {
+                            ms.Write(buffer, 0, readSize);
+                            readSize = stream.Read(buffer, 0, _bufferSize);
+                            upgradeItem.ReceivedSize += readSize;
+                        }
+
+                        stream.Close();
+                        resp.Close();
+
+                        return ms.ToArray();
                     }
-
-                    stream.Close();
-                    resp.Close();
-
-                    return ms.ToArray();
                 }
                 else
                 {
+                    ftpWebRequest.Abort();
                     throw new Exception("连接超时");
                 }
             }

@@ -56,6 +56,7 @@ namespace Upgrade
             }
             else
             {
+                request.Abort();
                 throw new Exception("连接超时");
             }
         }
@@ -89,12 +90,14 @@ namespace Upgrade
                         readSize = rsStream.Read(buffer, 0, BUFFERSIZE);
                     }
 
+                    ms.Position = 0;
                     return ms;
                 }
 
             }
             else
             {
+                request.Abort();
                 throw new Exception("连接超时");
             }
         }

@@ -23,6 +23,10 @@ namespace Upgrade
             catch (Exception)
             {
             }
+            finally
+            {
+                fileStream?.Close();
+            }
             return md5;
         }
     }

@@ -183,14 +183,11 @@ namespace Upgrade
                     di.Status = UpgradeFileItem.UpgradeStatus.Downloaded;
                     LogHelper.LogMsg("下载文件成功：{0}", file);
                 }
-                catch (UnauthorizedAccessException ex)
+                catch (UnauthorizedAccessException ex) when (ex.Message.Contains("Access to the path") && ex.Message.Contains("is denied"))
                 {
-                    if (ex.Message.Contains("Access to the path") && ex.Message.Contains("is denied"))
-                    {
-                        di.Status = UpgradeFileItem.UpgradeStatus.DownloadFailed;
-                        LogHelper.LogMsg("下载文件失败：{0}\r\n{1},可能是360拦截，请关闭360后重试", file, ex.ToString());
-                        return false;
-                    }
+                    di.Status = UpgradeFileItem.UpgradeStatus.DownloadFailed;
+                    LogHelper.LogMsg("下载文件失败：{0}\r\n{1},可能是360拦截，请关闭360后重试", file, ex.ToString());
+                    return false;
                 }
                 catch (Exception ex)
                 {
@@ -317,9 +314,9 @@ namespace Upgrade
 
             foreach (var di in task.UpgradeItems)
             {
-                if (di.FileItem.FileName.Contains("Files.version"))
+                if (di.FileItem.FileName.Contains("Files.version") && !ReplaceFile(task.App, di))
                 {
-                    ReplaceFile(task.App, di);
+                    return false;
                 }
             }
 
@@ -385,7 +382,7 @@ namespace Upgrade
                     return false;
                 }
 
-                return false;
+                return true;
             }
 
             return true;

@@ -22,6 +22,9 @@ namespace Upgrade
 
         public Bitmap BitmapBackground { get; set; }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public UpgradeWindow()
         {
             InitializeComponent();
@@ -36,9 +39,11 @@ namespace Upgrade
             //在 OnApplyTemplate 方法中，首先判断了当前窗口的背景图片是否为空，如果不为空，则创建 BitmapSource 对象，并将其设置为 ImageBrush 的源
             if (BitmapBackground != null)
             {
-                BitmapSource bmpSrc = Imaging.CreateBitmapSourceFromHBitmap(BitmapBackground.GetHbitmap(),
+                var hBitmap = BitmapBackground.GetHbitmap();
+                BitmapSource bmpSrc = Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
               IntPtr.Zero, Int32Rect.Empty,
               BitmapSizeOptions.FromEmptyOptions());
+                DeleteObject(hBitmap);
                 Background = new ImageBrush(bmpSrc);
             }  
         }
@@ -50,6 +55,11 @@ namespace Upgrade
             {
                 LogHelper.LogMsg("版本一致,不需要自动升级..");
                 return new UpgradeReport() { Result = UpgradeResult.Accomplished };
+            }
+            // A failed check has already stored its report and closed the window.
+            if (_upgradeReport != null)
+            {
+                return _upgradeReport;
             }
                 
             LogHelper.LogMsg("版本不一致,开始自动升级..");
