@@ -59,9 +59,6 @@ namespace Upgrade
                             readSize = stream.Read(buffer, 0, _bufferSize);
                         }
 
-                        stream.Close();
-                        resp.Close();
-
                         ms.Position = 0;
                         return ms;
                     }
@@ -113,9 +110,6 @@ namespace Upgrade
                             readSize = stream.Read(buffer, 0, _bufferSize);
                             upgradeItem.ReceivedSize += readSize;
                         }
-
-                        stream.Close();
-                        resp.Close();
 
                         return ms.ToArray();
                     }
