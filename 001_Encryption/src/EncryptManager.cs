@@ -10,9 +10,9 @@ namespace Encryption
 
     public static class EncryptManager
     {
-        public static IEncryptUtil GetEncryptUtil(EncryptAlgorithms algori = EncryptAlgorithms.RSA)
+        public static IEncryptUtil GetEncryptUtil(EncryptAlgorithms algorithm = EncryptAlgorithms.RSA)
         {
-            switch(algori)
+            switch(algorithm)
             {
                 case EncryptAlgorithms.AES:
                     return new AES();

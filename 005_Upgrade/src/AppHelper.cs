@@ -88,10 +88,10 @@ using System.Collections.Generic;
         {
             // Recurses into every subfolder except the names listed below. Those names are matched
             // case-sensitively and at any depth.
-            string[] directorys = Directory.GetDirectories(sourceFolder);
-            if (directorys != null && directorys.Count() > 0)
+            string[] directories = Directory.GetDirectories(sourceFolder);
+            if (directories != null && directories.Count() > 0)
             {
-                foreach (string directory in directorys)
+                foreach (string directory in directories)
                 {
                     string directoryName = Path.GetFileName(directory);
                     switch (directoryName)

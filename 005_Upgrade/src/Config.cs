@@ -104,9 +104,9 @@ namespace Upgrade
                 }
                 else
                 {
-                    bool enbaleBool;
-                    Boolean.TryParse(tmp1, out enbaleBool);
-                    Enabled = enbaleBool;
+                    bool enabled;
+                    Boolean.TryParse(tmp1, out enabled);
+                    Enabled = enabled;
                 }
 
                 WebServiceUrls = tryReadXmlNodeListValue(root, "UpgradeServerUrls", "UpgradeServerUrl");

@@ -7,11 +7,11 @@ namespace Upgrade
 {
     public class FtpFileDownloader : IFileDownload
     {
-        public FtpFileDownloader(NetworkCredential credetial = null, int bufferSize = 2048)
+        public FtpFileDownloader(NetworkCredential credential = null, int bufferSize = 2048)
         {
-            if (credetial != null)
+            if (credential != null)
             {
-                _credetial = credetial;
+                _credential = credential;
             }
 
             _bufferSize = bufferSize;
@@ -21,7 +21,7 @@ namespace Upgrade
 
         private int _bufferSize;
 
-        private NetworkCredential _credetial = new NetworkCredential("anonymous", "");
+        private NetworkCredential _credential = new NetworkCredential("anonymous", "");
 
         private Object _lockObj = new Object();
 
@@ -37,13 +37,13 @@ namespace Upgrade
                 ftpWebRequest.KeepAlive = true;
                 ftpWebRequest.Timeout = Config.ConnectTimeOutMS;
 
-                ftpWebRequest.Credentials = _credetial;
+                ftpWebRequest.Credentials = _credential;
 
-                var asynResult = ftpWebRequest.BeginGetResponse(null, null);
-                asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
-                if (asynResult.IsCompleted)
+                var asyncResult = ftpWebRequest.BeginGetResponse(null, null);
+                asyncResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+                if (asyncResult.IsCompleted)
                 {
-                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult))
+                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asyncResult))
                     using (var stream = resp.GetResponseStream())
                     {
                         int readSize;
@@ -84,13 +84,13 @@ namespace Upgrade
                 ftpWebRequest.ConnectionGroupName = "g1";
                 ftpWebRequest.KeepAlive = true;
 
-                ftpWebRequest.Credentials = _credetial;
+                ftpWebRequest.Credentials = _credential;
 
-                var asynResult = ftpWebRequest.BeginGetResponse(null, null);
-                asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
-                if (asynResult.IsCompleted)
+                var asyncResult = ftpWebRequest.BeginGetResponse(null, null);
+                asyncResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+                if (asyncResult.IsCompleted)
                 {
-                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asynResult))
+                    using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asyncResult))
                     using (var stream = resp.GetResponseStream())
                     {
                         long length = resp.ContentLength;

@@ -27,11 +27,11 @@ namespace Upgrade
 
             //Set up the Asynchronous result and then wait for either the timeout
             //or the method to complete with the WaitOne method.
-            var asynResult = request.BeginGetResponse(null, null);
-            asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
-            if (asynResult.IsCompleted)
+            var asyncResult = request.BeginGetResponse(null, null);
+            asyncResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+            if (asyncResult.IsCompleted)
             {
-                var response = request.EndGetResponse(asynResult);
+                var response = request.EndGetResponse(asyncResult);
 
                 byte[] buffer = new byte[BUFFERSIZE];
 
@@ -72,11 +72,11 @@ namespace Upgrade
 
             //Set up the Asynchronous result and then wait for either the timeout
             //or the method to complete with the WaitOne method.
-            var asynResult = request.BeginGetResponse(null, null);
-            asynResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
-            if (asynResult.IsCompleted)
+            var asyncResult = request.BeginGetResponse(null, null);
+            asyncResult.AsyncWaitHandle.WaitOne(Config.ConnectTimeOutMS, false);
+            if (asyncResult.IsCompleted)
             {
-                var response = request.EndGetResponse(asynResult);
+                var response = request.EndGetResponse(asyncResult);
 
                 byte[] buffer = new byte[BUFFERSIZE];
 

@@ -51,7 +51,7 @@ namespace Upgrade
         {
             // When nothing needs upgrading, the window is never shown and the result is
             // Accomplished.
-            if (!CheckNeedUpgrate())
+            if (!CheckNeedUpgrade())
             {
                 LogHelper.LogMsg("版本一致,不需要自动升级..");
                 return new UpgradeReport() { Result = UpgradeResult.Accomplished };
@@ -100,7 +100,7 @@ namespace Upgrade
         {
         }
 
-        private bool CheckNeedUpgrate()
+        private bool CheckNeedUpgrade()
         {
             try
             {

@@ -47,7 +47,7 @@ namespace QUABETRO
         public const int Ok = 0;
         public const int StreamEnd = 1;
 
-        public static string GetMesage(int retCode)
+        public static string GetMessage(int retCode)
         {
             switch (retCode)
             {

@@ -111,12 +111,12 @@ namespace QUABETRO
 
         /// <summary>
         /// Builds "ZLib error &lt;code&gt;: &lt;text&gt;", where the text comes from
-        /// ZLibReturnCode.GetMesage. A non-empty lastStreamError is added as " (&lt;detail&gt;)"; a
+        /// ZLibReturnCode.GetMessage. A non-empty lastStreamError is added as " (&lt;detail&gt;)"; a
         /// null or empty one adds nothing.
         /// </summary>
         private static string GetMsg(int errorCode, string lastStreamError)
         {
-            string msg = "ZLib error " + errorCode + ": " + ZLibReturnCode.GetMesage(errorCode);
+            string msg = "ZLib error " + errorCode + ": " + ZLibReturnCode.GetMessage(errorCode);
             if (lastStreamError != null && lastStreamError.Length > 0)
                 msg += " (" + lastStreamError + ")";
             return msg;
@@ -195,7 +195,7 @@ namespace QUABETRO
         }
     }
 
-    /// <summary>   A ZLib hulper. </summary>
+    /// <summary>   A ZLib helper. </summary>
     internal static class ZLibHelper
     {
         /// <summary>
