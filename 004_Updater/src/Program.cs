@@ -27,9 +27,9 @@ namespace Updater
             string curDirectory = Environment.CurrentDirectory;
             // Both config paths resolve against the working directory, not the executable's
             // directory.
-            string Configpath = Path.GetFullPath(Path.Combine(curDirectory,"WangConfig.xml"));
+            string configPath = Path.GetFullPath(Path.Combine(curDirectory,"WangConfig.xml"));
             //加密本地文件
-            EncryptionKey.encryptedConfig(Configpath);
+            EncryptionKey.encryptedConfig(configPath);
             string path = Path.GetFullPath(Path.Combine(curDirectory, "ServerConfig.xml"));
             if (File.Exists(path))
             {

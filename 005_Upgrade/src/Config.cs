@@ -96,16 +96,16 @@ namespace Upgrade
 
                 var root = xDoc.Root;
 
-                var tmp1 = tryReadXmlNodeValue(root, "Enabled");
+                var enabledStr = tryReadXmlNodeValue(root, "Enabled");
 
-                if (string.IsNullOrEmpty(tmp1))
+                if (string.IsNullOrEmpty(enabledStr))
                 {
                     Enabled = false;
                 }
                 else
                 {
                     bool enabled;
-                    Boolean.TryParse(tmp1, out enabled);
+                    Boolean.TryParse(enabledStr, out enabled);
                     Enabled = enabled;
                 }
 
@@ -131,11 +131,11 @@ namespace Upgrade
                 var webProxyServerDNSs = tryReadXmlNodeListAttributes(root, "Servers", "DNS");
                 if (webProxyServerDNSs != null)
                 {
-                    foreach (var ip in webProxyServerDNSs)
+                    foreach (var dns in webProxyServerDNSs)
                     {
-                        if (!string.IsNullOrWhiteSpace(ip))
+                        if (!string.IsNullOrWhiteSpace(dns))
                         {
-                            WebServiceUrls.Add(@"http://" + ip + ":8080");
+                            WebServiceUrls.Add(@"http://" + dns + ":8080");
                         }
                     }
                 }
@@ -153,23 +153,23 @@ namespace Upgrade
                     OSSUpgradeServerUrl_Pre = OSSUpgradeServerUrl_Pre + "/" + evn;
                     url = OSSUpgradeServerUrl_Pre;
                 }
-                var domain = tryReadXmlNodeAttributeValue(root, "Authorization", "Identity");
-                if (!string.IsNullOrWhiteSpace(domain)&& domain !="-1")
+                var identity = tryReadXmlNodeAttributeValue(root, "Authorization", "Identity");
+                if (!string.IsNullOrWhiteSpace(identity)&& identity !="-1")
                 {
-                    var ddd= GetDomain(domain);
+                    var domain = GetDomain(identity);
                     if (url.Contains("{DOMAIN}"))
                     {
-                        url = url.Replace("{DOMAIN}", ddd);
+                        url = url.Replace("{DOMAIN}", domain);
                     }
                     else
                     {
-                        if (!string.IsNullOrWhiteSpace(ddd))
+                        if (!string.IsNullOrWhiteSpace(domain))
                         {
-                            url = url + "/" + ddd;
+                            url = url + "/" + domain;
                         }
                     }
                 }
-                    UpgradeServerUrls.Insert(0, url);
+                UpgradeServerUrls.Insert(0, url);
 
                 Password = tryReadXmlNodeValue(root, "Password");
 

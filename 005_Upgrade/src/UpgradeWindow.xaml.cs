@@ -240,14 +240,14 @@ namespace Upgrade
         /// </summary>
         private void onUpgradeCompleted(UpgradeResult result)
         {
-            var isPlatformUpgraded = false;
+            var isUpgradeModuleUpgraded = false;
             if (_tasks != null)
-                isPlatformUpgraded = _tasks.Any(t => t.GetIsUpgradeModuleUpgraded());
+                isUpgradeModuleUpgraded = _tasks.Any(t => t.GetIsUpgradeModuleUpgraded());
 
             _upgradeReport = new UpgradeReport()
             {
                 Result = result,
-                UpgradeModuleUpgraded = isPlatformUpgraded
+                UpgradeModuleUpgraded = isUpgradeModuleUpgraded
             };
             this.Dispatcher.Invoke(new Action(Close));
         }

@@ -205,9 +205,9 @@ namespace QUABETRO
         /// </summary>
         static ZLibHelper()
         {
-            string _value = Environment.GetEnvironmentVariable("Path");
-            _value = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, (Environment.Is64BitProcess ? "Amd64" : "Win32")) + ";" + _value;
-            Environment.SetEnvironmentVariable("Path", _value, EnvironmentVariableTarget.Process);
+            string path = Environment.GetEnvironmentVariable("Path");
+            path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, (Environment.Is64BitProcess ? "Amd64" : "Win32")) + ";" + path;
+            Environment.SetEnvironmentVariable("Path", path, EnvironmentVariableTarget.Process);
         }
 
         /// <summary>   压缩. </summary>
