@@ -28,16 +28,14 @@ namespace Encryption
                 using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
 
                 {
-                    MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(content));
-
-                    byte[] data1 = ms.ToArray();
+                    byte[] data = Encoding.UTF8.GetBytes(content);
                     AES aes = new AES(configKey);
-                    data1 = aes.Encrypt(data1); 
+                    data = aes.Encrypt(data); 
                     fs.Seek(0, SeekOrigin.Begin);
 
                     fs.SetLength(0);
 
-                    fs.Write(data1, 0, data1.Length);
+                    fs.Write(data, 0, data.Length);
                 }
             }
         }

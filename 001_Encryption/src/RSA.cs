@@ -83,7 +83,7 @@ namespace Encryption
 
                         if (!File.Exists(path))
                         {
-                            path = Path.GetFullPath("Encrypt.pfx");
+                            path = Path.GetFullPath(pfxFileName);
                         }
 
                         X509Certificate2 cert = new X509Certificate2(path, EncryptManager.GetEncryptUtil(EncryptAlgorithms.AES).Decrypt("eKGJlutZrxEGAy9FrnGQlJ1y3LWE8KpDAfdH8es+xt74NMLXn+gkHfBYImbYPBlc"));

@@ -18,7 +18,7 @@ namespace Updater
             try
             {
 
-                var upgradeWindow = new Upgrade.UpgradeWindow();
+                var upgradeWindow = new UpgradeWindow();
                 upgradeWindow.Loaded += new System.Windows.RoutedEventHandler(upgradeWindow_Loaded);
 
 

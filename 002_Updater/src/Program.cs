@@ -39,7 +39,7 @@ namespace Updater
         {
             // Resolved against the current directory, not the executable's folder, so the launch
             // location decides which file is used.
-            string configPath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, ("TalretecConfig.xml")));
+            string configPath = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, "TalretecConfig.xml"));
             // The config is handled before the upgrade runs.
             EncryptionKey.encryptedConfig(configPath);
             Upgrade(args);

@@ -18,8 +18,7 @@ namespace Updater
             }
             catch (Exception)
             {
-                return new UpgradeReport() { Result = UpgradeResult.Failed, UpgradeModuleUpgraded = false }
-;
+                return new UpgradeReport() { Result = UpgradeResult.Failed, UpgradeModuleUpgraded = false };
             }
         }
 

@@ -44,7 +44,7 @@ namespace Updater
                 ProcessStartInfo si = new ProcessStartInfo();
                 // The client is resolved beside this assembly, not the working directory. It is
                 // started only when the result is Accomplished.
-                si.FileName = Path.Combine(Path.GetDirectoryName(typeof(Updater.Program).Assembly.Location), "DORVINORClient.exe");
+                si.FileName = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "DORVINORClient.exe");
                 Process p = new Process();
                 p.StartInfo = si;
                 p.Start();

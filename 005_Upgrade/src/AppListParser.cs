@@ -96,8 +96,7 @@ namespace Upgrade
             var fileNodes = appNode.Descendants("File").ToList();
             foreach (XElement fileNode in fileNodes)
             {
-                AppFile file = null;
-                file = readFileNode(fileNode, strictCheck);
+                AppFile file = readFileNode(fileNode, strictCheck);
                 if (file != null)
                 {
                     files.Add(file);
@@ -123,13 +122,10 @@ namespace Upgrade
             string zippedSizeStr = readXmlNode(fileNode, "ZippedSize");
             string md5 = readXmlNode(fileNode, "MD5");
 
-            bool ok;
             long zippedSize;
-            {
-                // A missing or non-numeric ZippedSize leaves zippedSize at 0, which strict mode
-                // rejects.
-                ok = long.TryParse(zippedSizeStr, out zippedSize);
-            }
+            // A missing or non-numeric ZippedSize leaves zippedSize at 0, which strict mode
+            // rejects.
+            bool ok = long.TryParse(zippedSizeStr, out zippedSize);
 
             bool valid = false;
             if (strictCheck)
@@ -144,7 +140,7 @@ namespace Upgrade
 
             if (valid)
             {
-                file = new AppFile(fileName, md5, Path.GetDirectoryName(fileName), zippedSize); ;
+                file = new AppFile(fileName, md5, Path.GetDirectoryName(fileName), zippedSize);
             }
 
             return file;

@@ -380,15 +380,15 @@ namespace Upgrade
         public bool GetIsUpgradeModuleUpgraded()
         {
             var loadedFileNames = new List<string>();
-            var assemblies = System.AppDomain.CurrentDomain.GetAssemblies();
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (var assembly in assemblies)
             {
                 var fileName = assembly.Location;
-                fileName = System.IO.Path.GetFileName(fileName);
+                fileName = Path.GetFileName(fileName);
                 loadedFileNames.Add(fileName);
             }
 
-            if (this.Status == TaskStatus.Completed && this.UpgradeItems != null && this.UpgradeItems.Any(item => loadedFileNames.Contains(System.IO.Path.GetFileName(item.FileItem.FileName), StringComparer.OrdinalIgnoreCase)))
+            if (this.Status == TaskStatus.Completed && this.UpgradeItems != null && this.UpgradeItems.Any(item => loadedFileNames.Contains(Path.GetFileName(item.FileItem.FileName), StringComparer.OrdinalIgnoreCase)))
             {
                 return true;
             }

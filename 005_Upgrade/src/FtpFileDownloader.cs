@@ -93,8 +93,6 @@ namespace Upgrade
                     using (var resp = (FtpWebResponse)ftpWebRequest.EndGetResponse(asyncResult))
                     using (var stream = resp.GetResponseStream())
                     {
-                        long length = resp.ContentLength;
-
                         int readSize;
 
                         byte[] buffer = new byte[_bufferSize];
