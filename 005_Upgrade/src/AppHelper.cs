@@ -97,8 +97,8 @@ using System.Collections.Generic;
                     switch (directoryName)
                     {
                         case "AppData":
-                        case "Backup":
-                        case "Upgrade":
+                        case Consts.FOLDER_BACKUP:
+                        case Consts.FOLDER_DOWNLOAD:
                         case "User":
                         case "log":
                         case "Dumps":
@@ -207,7 +207,7 @@ using System.Collections.Generic;
             string dllsubfolder = GetDllSubFolder(app.Type);
             // An ID that leaves the folder, such as "..\x", throws ArgumentException. Result:
             // <base>\Upgrade\Platform\<ID>.
-            return CombineWithinFolder(Path.Combine(_appBaseDirectory, "Upgrade", dllsubfolder), app.ID);
+            return CombineWithinFolder(Path.Combine(_appBaseDirectory, Consts.FOLDER_DOWNLOAD, dllsubfolder), app.ID);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ using System.Collections.Generic;
         public static string GetAppBackupFolder(AppInfo app)
         {
             string dllsubfolder = GetDllSubFolder(app.Type);
-            return CombineWithinFolder(Path.Combine(_appBaseDirectory, "Backup", dllsubfolder), app.ID);
+            return CombineWithinFolder(Path.Combine(_appBaseDirectory, Consts.FOLDER_BACKUP, dllsubfolder), app.ID);
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ using System.Collections.Generic;
         /// </summary>
         public static string GetDllSubFolder(AppType type)
         {
-            return "Platform";
+            return Consts.FOLDER_PLATFORM;
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ using System.Collections.Generic;
         /// </summary>
         public static string GetDownloadUrl(AppInfo app, AppFile file, Uri upgradeServerUrl)
         {
-            string dllsubfolder = "Platform";
+            string dllsubfolder = Consts.FOLDER_PLATFORM;
 
             string urlpath = string.Format(@"{0}/{1}/{2}", dllsubfolder, app.ID, file.ZippedFileName);
             return new Uri(string.Format(@"{0}/{1}", upgradeServerUrl.OriginalString, urlpath)).OriginalString;
