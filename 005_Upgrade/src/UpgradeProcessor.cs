@@ -250,7 +250,7 @@ namespace Upgrade
         private bool tryBackupCurrentFiles(AppUpgradeTask task)
         {
             // 文件路径和最新文件的文件路径的对应关系
-            var backupedFilesPath = new List<Tuple<string, string, UpgradeFileItem>>();
+            var backedUpFilesPath = new List<Tuple<string, string, UpgradeFileItem>>();
 
             // 选择性去备份旧的文件，因为这里会有新增加和修改后的文件，故不使用当前程序的所有文件的方式来进行备份
             bool backupFailed = false;
@@ -278,7 +278,7 @@ namespace Upgrade
                     File.Copy(file, backupFile);
                     File.SetAttributes(backupFile, FileAttributes.Normal);
 
-                    backupedFilesPath.Add(new Tuple<string, string, UpgradeFileItem>(file, backupFile, di));
+                    backedUpFilesPath.Add(new Tuple<string, string, UpgradeFileItem>(file, backupFile, di));
                     LogHelper.LogMsg("备份文件成功：{0}", file);
                 }
                 catch (Exception ex)
