@@ -288,7 +288,7 @@ using System.Collections.Generic;
         /// </summary>
         public static string GetDownloadUrl(AppInfo app, AppFile file, Uri upgradeServerUrl)
         {
-            string dllsubfolder = Consts.FOLDER_PLATFORM;
+            string dllsubfolder = GetDllSubFolder(app.Type);
 
             string urlpath = string.Format(@"{0}/{1}/{2}", dllsubfolder, app.ID, file.ZippedFileName);
             return new Uri(string.Format(@"{0}/{1}", upgradeServerUrl.OriginalString, urlpath)).OriginalString;
